@@ -220,6 +220,7 @@ namespace SMS_API_DemoApplication
                 scrollViewer1.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
                 image1.Width = scrollViewer1.Width;
                 image1.Height = scrollViewer1.Height;
+                DisplayRange = 0;
             }
         }
 
@@ -241,6 +242,7 @@ namespace SMS_API_DemoApplication
                     image1.Width = SIZE2_VERTICAL;
                     image1.Height = SIZE2_HORIZONTAL;
                 }
+                DisplayRange = 1;
             }
         }
 
@@ -974,6 +976,7 @@ namespace SMS_API_DemoApplication
                                         ThreadImage.Abort();
                                     }
                                     FLG_ForceTrig = true;
+                                    Worker.CancelAsync();
                                 }));
                         }
                         else
