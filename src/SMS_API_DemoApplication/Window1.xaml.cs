@@ -1036,13 +1036,13 @@ namespace SMS_API_DemoApplication
                                 bool blnSensitivity = double.TryParse(this.tboxTrigSens.Text, out Mon_T); 
                                 bool blnDarkLevel = double.TryParse(this.tboxTrigDarkLevel.Text, out Mon_O);
                                 double dose = 0.0;
-                                // A sensitivity or dark level that does not parse or is negative
-                                // is replaced by 0. A sensitivity of 0 then divides by zero in the
-                                // plot values and the dose.
-                                if (blnSensitivity == false || Mon_T < 0 || blnDarkLevel == false || Mon_O < 0)
+                                // A sensitivity that does not parse or is not positive, or a dark
+                                // level that does not parse or is negative, is replaced by the
+                                // defaults: sensitivity 1 and dark level 0.
+                                if (blnSensitivity == false || Mon_T <= 0 || blnDarkLevel == false || Mon_O < 0)
                                 {
                                     tbox1.AppendText("Sensitivity or Dark level of monitoring photodiode is invalid value." + Environment.NewLine);
-                                    Mon_T = 0;
+                                    Mon_T = 1;
                                     Mon_O = 0;
                                 }
 
@@ -1821,7 +1821,7 @@ namespace SMS_API_DemoApplication
                     encoderBmp.Save(stream);
                 }
             }
-            else if (Mode == "Normal")
+            else if ((bool)rbtnOneTime.IsChecked && Mode == "Normal")
             {
                 Worker.CancelAsync();
             }
@@ -3160,8 +3160,8 @@ namespace SMS_API_DemoApplication
             }
             for (int i = 0; i < PixelNum; i++)
             {
-                // A pixel below the low level gives a negative product, and the cast wraps it.
-                pixels16_auto[i] = (ushort)((PixelData[i] - minVal) * dblValue);
+                // A pixel below the low level or above the high level is clamped to 0 or 65535.
+                pixels16_auto[i] = (ushort)Math.Min(Math.Max((PixelData[i] - minVal) * dblValue, 0), 65535);
             }
         }
         /// <summary>
