@@ -1925,8 +1925,7 @@ namespace SMS_API_DemoApplication
                     if ((bool)chboxAutoContrast.IsChecked)
                     {
                         //コンストラスト調整ウィンドウの初期化
-                        window = System.Linq.Enumerable.FirstOrDefault(
-                               System.Linq.Enumerable.OfType<ContrastWindow>(System.Windows.Application.Current.Windows));
+                        window = System.Windows.Application.Current.Windows.OfType<ContrastWindow>().FirstOrDefault();
                         if (window != null)
                         {
                             window.Close();
@@ -2264,8 +2263,7 @@ namespace SMS_API_DemoApplication
         {
             CloseAllDevice();
             //コンストラスト調整ウィンドウを閉じる
-            window = System.Linq.Enumerable.FirstOrDefault(
-                System.Linq.Enumerable.OfType<ContrastWindow>(System.Windows.Application.Current.Windows));
+            window = System.Windows.Application.Current.Windows.OfType<ContrastWindow>().FirstOrDefault();
             if (window != null)
             {
                 window.Close();
@@ -2289,8 +2287,7 @@ namespace SMS_API_DemoApplication
                     UpdateImageContrast(pixels16, false, musLowContrast, musHighContrast);
                     UpdateDisplayedImage(pixels16_auto);
                     //コンストラスト調整ウィンドウの初期化
-                    window = System.Linq.Enumerable.FirstOrDefault(
-                      System.Linq.Enumerable.OfType<ContrastWindow>(System.Windows.Application.Current.Windows));
+                    window = System.Windows.Application.Current.Windows.OfType<ContrastWindow>().FirstOrDefault();
                     if (window == null)
                     {
                         window = new ContrastWindow();
@@ -2352,8 +2349,7 @@ namespace SMS_API_DemoApplication
 
                     image1.Source = RotateImage(frame, 270);
                     //コンストラスト調整ウィンドウを閉じる
-                    window = System.Linq.Enumerable.FirstOrDefault(
-                        System.Linq.Enumerable.OfType<ContrastWindow>(System.Windows.Application.Current.Windows));
+                    window = System.Windows.Application.Current.Windows.OfType<ContrastWindow>().FirstOrDefault();
                     if (window != null)
                     {
                         window.Close();
