@@ -413,7 +413,7 @@ namespace SMS_API_DemoApplication
                             // レジストリに登録するメッセージを受信できるようにする
                             // ハンドルを取得し、ウインドウプロシージャ登録メソッドを設定する
                             var source = PresentationSource.FromVisual(this) as HwndSource;
-                            myDeviceManagement[i].RegisterForDeviceNotifications(this.myDevicePathName[i], (IntPtr)source.Handle, WINUSB_DEVICEINTERFACE_GUID, ref deviceNotificationHandle[i]);
+                            myDeviceManagement[i].RegisterForDeviceNotifications(this.myDevicePathName[i], source.Handle, WINUSB_DEVICEINTERFACE_GUID, ref deviceNotificationHandle[i]);
                         }
                     }
                 }
@@ -539,7 +539,7 @@ namespace SMS_API_DemoApplication
             IntPtr bufferLength2 = new IntPtr(DataResponseBuffer.Length);
             IntPtr pByteBufDraw = Marshal.AllocHGlobal(DataResponseBuffer.Length);
             Marshal.Copy(DataResponseBuffer, 0, pByteBufDraw, DataResponseBuffer.Length);
-            FastMemSet.MemSet(pByteBufDraw, (byte)0, bufferLength2);
+            FastMemSet.MemSet(pByteBufDraw, 0, bufferLength2);
             Marshal.FreeHGlobal(pByteBufDraw);
 
             ThreadImageData = new Thread(WaitEvent);
@@ -1057,7 +1057,7 @@ namespace SMS_API_DemoApplication
                                     // Each sample covers AcquisitionTime / AcquisitionCount
                                     // seconds. Sample k is plotted at time (k + 1) times that
                                     // interval.
-                                    double time = (double)AcquisitionTime / (double)AcquisitionCount;
+                                    double time = AcquisitionTime / AcquisitionCount;
                                     while (loop < Number)
                                     {
                                         // Zero samples are left at (0, 0) in the plot and are not
@@ -1071,12 +1071,12 @@ namespace SMS_API_DemoApplication
                                             // 500, dark 100 and sensitivity 2 give 200.
                                             Mon_Data = (short)(TrigPdData[loop] - Mon_O);
                                             if (Mon_Data < 0) { Mon_Data = 0; }
-                                            Data_y[loop] = (double)Mon_Data / Mon_T;
+                                            Data_y[loop] = Mon_Data / Mon_T;
                                             // Dose accumulates value * dt * 1000. With a 1 ms
                                             // interval, each sample of value 200 adds 200.
                                             dose = dose + Data_y[loop] * time * 1000;
                                             loop++;
-                                            if (max_y < Mon_Data / Mon_T) { max_y = (double)Mon_Data / Mon_T; }
+                                            if (max_y < Mon_Data / Mon_T) { max_y = Mon_Data / Mon_T; }
 
                                         }
                                         else
@@ -1160,7 +1160,7 @@ namespace SMS_API_DemoApplication
 
                                     // A 10 % negative offset below zero counts. The height adds
                                     // three times this offset, so the top margin is 20 %.
-                                    Counter_axis = (int)((decimal)max_reset * -0.1M);
+                                    Counter_axis = (int)(max_reset * -0.1M);
                                     // The x window is widened from about 5 to 20 bins on each side
                                     // when the maximum reaches 440.
                                     if (max < 440)
@@ -1517,7 +1517,7 @@ namespace SMS_API_DemoApplication
                                                         // SNofOperated.
                                                         SNofFlatField = SensorInfo.Sensor_Type.ToString("X2")
                                                                       + SensorInfo.Lot_Serial_No.ToString("X4");
-                                                        lblSNforFlatField.Content = "Available for SN:" + SNofFlatField.ToString();
+                                                        lblSNforFlatField.Content = "Available for SN:" + SNofFlatField;
                                                         // Building the frame ran in continuous capture.
                                                         // Selecting "One time" lets the next CreateTif call
                                                         // cancel the worker.
@@ -2086,7 +2086,7 @@ namespace SMS_API_DemoApplication
 
                     if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
-                        strContinuousDirectory = dialog.SelectedPath.ToString();
+                        strContinuousDirectory = dialog.SelectedPath;
                     }
                     else
                     {
@@ -2788,7 +2788,7 @@ namespace SMS_API_DemoApplication
                 // is always in range.
                 double[] dblValues = new double[SIZE2_IMAGE];
                 for (int i = 0; i < PixelNum; i++){
-                    dblValues[i] = (Double)pixels16_2[i];
+                    dblValues[i] = pixels16_2[i];
                 }
                 //平均値を取得
                 double FlatMean = 0; // 平均値
@@ -2977,7 +2977,7 @@ namespace SMS_API_DemoApplication
 
                 System.Windows.MessageBox.Show("The flat field frame " + "\"SN" + strSn + ".tif\" was loaded successfully.",
                                               "Flat field frame(finished loading a flat field frame)", MessageBoxButton.OK, MessageBoxImage.Information);
-                lblSNforFlatField.Content = "Available for SN:" + SNofFlatField.ToString();
+                lblSNforFlatField.Content = "Available for SN:" + SNofFlatField;
                 FlatFieldCorrectionIsReady = true;
 
                 if (cboxMode.SelectedIndex == 5 || cboxMode.SelectedIndex == 6)
@@ -3223,7 +3223,7 @@ namespace SMS_API_DemoApplication
             double min = 0; 
                 // Starts the minimum at the top of the 14-bit range, so the first pixel always
                 // replaces it.
-                min = (double)SENSOR_MAX;
+                min = SENSOR_MAX;
 
             for (int i = 0; i < PixelNum; i++)
             {
@@ -3247,9 +3247,9 @@ namespace SMS_API_DemoApplication
             }
 
             EnumerableDataSource<int> graphData_x = new EnumerableDataSource<int>(x_axix);
-            graphData_x.SetXMapping(xxx => (double)(xxx));
+            graphData_x.SetXMapping(xxx => xxx);
             EnumerableDataSource<uint> graphData_y = new EnumerableDataSource<uint>(Counter);
-            graphData_y.SetYMapping(yyy => (double)(yyy));
+            graphData_y.SetYMapping(yyy => yyy);
             CompositeDataSource graphData = new CompositeDataSource(graphData_x, graphData_y);
 
             //現在のグラフのクリア
@@ -3260,7 +3260,7 @@ namespace SMS_API_DemoApplication
             // The view extends 327.68 (2 % of 16384) left of zero and adds five times that to the
             // width. Below, it adds 10 % of the tallest bin under zero and 20 % above the peak.
             double Tail_X = -327.68;
-            double Tail_Y = (double)max_potint * -0.1;
+            double Tail_Y = max_potint * -0.1;
             double SENSOR_MAX_x = (SENSOR_MAX - Tail_X * 5);
             double max_potint_y = max_potint - Tail_Y * 2;
             window.plotter3.Visible = new Rect(0 + Tail_X, Tail_Y, SENSOR_MAX_x, max_potint_y);
