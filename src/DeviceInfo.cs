@@ -125,7 +125,7 @@ internal class DeviceInfo
         //出力パラメータに格納
         VID =  Convert.ToUInt16(stVID, 16);
         // Reads only the first match of each tag, for example "VID_0A1B" gives 0x0A1B = 2587.
-        PID =  Convert.ToUInt16(stPID, 16);;
+        PID =  Convert.ToUInt16(stPID, 16);
         GUID = stGUID;
     }
 }

@@ -167,7 +167,6 @@ namespace SMS_API_DemoApplication
 
             StartFlg = true;
             cboxMode.SelectedIndex = 2;  //default
-            new IntPtr(-1);
             strContinuousDirectory = "";
 
             myDeviceManagement = new DeviceManagement[0];
@@ -283,7 +282,6 @@ namespace SMS_API_DemoApplication
                 IntegParam.Xray_Integration_End_Threshold = 435;
                 IntegParam.Integration_Time = 1.0;
 
-                hPipe = new IntPtr(-1);
                 for (int index = 0; index < DEVICE_CONNECTED; index++)
                 {
                     hPipe = SMS_API.USB_OpenPipe(DeviceHandle_List[index]);
@@ -1299,7 +1297,6 @@ namespace SMS_API_DemoApplication
                             int PixelNum = 0;
                             int LOOP2Max = 0;
                             int pixelIndex = 0;
-                            PixelNum = 0;
                             if (FLG_Size1)
                             {
                                 LOOP2Max = Buffer_Size - 2;
@@ -1874,11 +1871,9 @@ namespace SMS_API_DemoApplication
                     bytBufDraw[i] = bytAll[i - 12];
                 }
 
-                int intColon = FileName.Length;
                 string strFile = FileName + ".CAL";
-                int intSaveSize = bytBufDraw.Length;
                 FileStream wfs = new FileStream(strFile, FileMode.Create, FileAccess.Write);
-                wfs.Write(bytBufDraw, 0, intSaveSize);
+                wfs.Write(bytBufDraw, 0, bytBufDraw.Length);
                 wfs.Close();
             }
             catch (Exception ex)
@@ -1895,7 +1890,6 @@ namespace SMS_API_DemoApplication
                 btnStop.IsEnabled = false;
 
                 gboxFileFormat.IsEnabled = true;
-                gboxMode.IsEnabled = true;
                 gboxMode.IsEnabled = true;
                 cboxMode.IsEnabled = true;
                 cboxSensor.IsEnabled = true;
@@ -3220,10 +3214,9 @@ namespace SMS_API_DemoApplication
             }
 
             double max = 0; 
-            double min = 0; 
-                // Starts the minimum at the top of the 14-bit range, so the first pixel always
-                // replaces it.
-                min = SENSOR_MAX;
+            // Starts the minimum at the top of the 14-bit range, so the first pixel always
+            // replaces it.
+            double min = SENSOR_MAX;
 
             for (int i = 0; i < PixelNum; i++)
             {
