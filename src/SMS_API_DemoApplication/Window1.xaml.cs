@@ -247,8 +247,8 @@ namespace SMS_API_DemoApplication
 
         private void SearchingSensors()
         {
-            IntPtr hDevice = new IntPtr(-1);
-            IntPtr hPipe = new IntPtr(-1);
+            IntPtr hDevice = INVALID_HANDLE_VALUE;
+            IntPtr hPipe = INVALID_HANDLE_VALUE;
             mblnSerch = true;
 
             // デバイスノードを開く
@@ -1366,7 +1366,7 @@ namespace SMS_API_DemoApplication
 
                                                 //最大値抽出
                                                 double max = 0;
-                                                double min = 0xFFFF;
+                                                double min = MAX_RANGE;
                                                 for (int i = 0; i < PixelNum; i++)
                                                 {
                                                     if (pixels16[i] > max) { max = pixels16[i]; }
@@ -1375,7 +1375,7 @@ namespace SMS_API_DemoApplication
                                                 // This scales the range min..max onto 0..65535. For
                                                 // example, min 33000 and max 41000 give a factor of
                                                 // 65535 / 8000 ≈ 8.19, so 37000 maps to about 32767.
-                                                Double value = 0xFFFF / (max - min);
+                                                Double value = MAX_RANGE / (max - min);
                                                 for (int i = 0; i < PixelNum; i++)
                                                 {
                                                     pixels16_auto[i] = (ushort)((pixels16[i] - min) * value);
@@ -1430,7 +1430,7 @@ namespace SMS_API_DemoApplication
                                                         {
                                                             for (int loop = 0; loop < 100; loop++)
                                                             {
-                                                                int oldIndex = 700450 + loop * 1000;//100：size1-image S/N ratio detection area,1000：1 Edge Stratification (PixNum)
+                                                                int oldIndex = 700450 + loop * SIZE_HORIZONTAL;//100：size1-image S/N ratio detection area,1000：1 Edge Stratification (PixNum)
                                                                 int newIndex = loop * 100;
                                                                 System.Array.Copy(Average, oldIndex, dmlValue, newIndex, 100);
                                                             }
@@ -1439,7 +1439,7 @@ namespace SMS_API_DemoApplication
                                                         {
                                                             for (int loop = 0; loop < 100; loop++)
                                                             {
-                                                                int oldIndex = 910600 + loop * 1300;//100：size2-image S/N ratio detection area,1300：1 Edge Stratification(PixNum)
+                                                                int oldIndex = 910600 + loop * SIZE2_HORIZONTAL;//100：size2-image S/N ratio detection area,1300：1 Edge Stratification(PixNum)
                                                                 int newIndex = loop * 100;
                                                                 System.Array.Copy(Average, oldIndex, dmlValue, newIndex, 100);
                                                             }
@@ -1481,7 +1481,7 @@ namespace SMS_API_DemoApplication
                                                             // loses 115 pixels on each side and row 114 loses 1.
                                                             for (int loop = 0; loop < 115; loop++)
                                                             {
-                                                                int oldIndex1 = 3000 + loop * 1000;
+                                                                int oldIndex1 = 3000 + loop * SIZE_HORIZONTAL;
                                                                 int oldIndex2 = 3885 + loop * 1001;
                                                                 int CNV = 115 - loop;
                                                                 Array.Clear(Flat, oldIndex1, CNV);
@@ -1498,7 +1498,7 @@ namespace SMS_API_DemoApplication
                                                             Array.Clear(Flat, 2213900, 3900);
                                                             for (int loop = 0; loop < 270; loop++)
                                                             {
-                                                                int oldIndex1 = 3900 + loop * 1300;
+                                                                int oldIndex1 = 3900 + loop * SIZE2_HORIZONTAL;
                                                                 int oldIndex2 = 4930 + loop * 1301;
                                                                 int CNV = 270 - loop;
                                                                 Array.Clear(Flat, oldIndex1, CNV);
@@ -2514,7 +2514,7 @@ namespace SMS_API_DemoApplication
 
         private void WriteLogSelectDevice()
         {
-            IntPtr hDevice = new IntPtr(-1);
+            IntPtr hDevice = INVALID_HANDLE_VALUE;
             SMS_API.UnitSensorInformation SensorInfo = new SMS_API.UnitSensorInformation();
             UInt32 success = 0;
 
@@ -2628,7 +2628,7 @@ namespace SMS_API_DemoApplication
             {
                 for (int loop = 0; loop < 100; loop++)
                 {
-                    int oldIndex = 700450 + loop * 1000;//100：size1-image S/N ratio detection area,1000：1 Edge Stratification (PixNum)
+                    int oldIndex = 700450 + loop * SIZE_HORIZONTAL;//100：size1-image S/N ratio detection area,1000：1 Edge Stratification (PixNum)
                     int newIndex = loop * 100;
                     System.Array.Copy(dblValue, oldIndex, dmlValue, newIndex, 100);
                 }
@@ -2637,7 +2637,7 @@ namespace SMS_API_DemoApplication
             {
                 for (int loop = 0; loop < 100; loop++)
                 {
-                    int oldIndex = 910600 + loop * 1300;//100：size2-image S/N ratio detection area,1300：1 Edge Stratification(PixNum)
+                    int oldIndex = 910600 + loop * SIZE2_HORIZONTAL;//100：size2-image S/N ratio detection area,1300：1 Edge Stratification(PixNum)
                     int newIndex = loop * 100;
                     System.Array.Copy(dblValue, oldIndex, dmlValue, newIndex, 100);
                 }
@@ -3103,7 +3103,7 @@ namespace SMS_API_DemoApplication
                 PixelNum = SIZE2_IMAGE;
             }
             double maxVal = 0;
-            double minVal = 65535;
+            double minVal = MAX_RANGE;
 
             if (Auto)
             {
@@ -3123,8 +3123,8 @@ namespace SMS_API_DemoApplication
                 // When every pixel is 32767 or more, the data carries the bit-15 offset and the
                 // slider levels are stored without it. For example, a min of 33968 gives a low
                 // level of 1200.
-                musHighContrast = (ushort)(maxVal - 32768);
-                musLowContrast = (ushort)(minVal - 32768);
+                musHighContrast = (ushort)(maxVal - MSB_16BIT);
+                musLowContrast = (ushort)(minVal - MSB_16BIT);
 
                 if (minVal < 32767)
                 {
@@ -3136,22 +3136,22 @@ namespace SMS_API_DemoApplication
             {
                 // Manual levels come from the sliders without the offset, so 32768 is added back
                 // to match pixels16.
-                maxVal = HighLevel + 32768;
-                minVal = LowLevel + 32768;
+                maxVal = HighLevel + MSB_16BIT;
+                minVal = LowLevel + MSB_16BIT;
             }
 
             //値を乗ずる / Multiply values
-            Double dblValue = 65535 / (maxVal - minVal);
+            Double dblValue = MAX_RANGE / (maxVal - minVal);
             // If the range is below 1, a factor of 65535 is used instead of dividing by a
             // near-zero span.
             if (maxVal - minVal < 1)
             {
-                dblValue = 65535;
+                dblValue = MAX_RANGE;
             }
             for (int i = 0; i < PixelNum; i++)
             {
                 // A pixel below the low level or above the high level is clamped to 0 or 65535.
-                pixels16_auto[i] = (ushort)Math.Min(Math.Max((PixelData[i] - minVal) * dblValue, 0), 65535);
+                pixels16_auto[i] = (ushort)Math.Min(Math.Max((PixelData[i] - minVal) * dblValue, 0), MAX_RANGE);
             }
         }
         /// <summary>
