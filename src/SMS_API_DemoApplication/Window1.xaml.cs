@@ -534,11 +534,11 @@ namespace SMS_API_DemoApplication
 
             // The capture thread writes into DataResponseBuffer; the worker reads it only after
             // this thread has been joined.
-            IntPtr bufferLength2 = new IntPtr(DataResponseBuffer.Length);
-            IntPtr pByteBufDraw = Marshal.AllocHGlobal(DataResponseBuffer.Length);
-            Marshal.Copy(DataResponseBuffer, 0, pByteBufDraw, DataResponseBuffer.Length);
-            FastMemSet.MemSet(pByteBufDraw, 0, bufferLength2);
-            Marshal.FreeHGlobal(pByteBufDraw);
+            IntPtr bufferSize = new IntPtr(DataResponseBuffer.Length);
+            IntPtr pDataResponseBuffer = Marshal.AllocHGlobal(DataResponseBuffer.Length);
+            Marshal.Copy(DataResponseBuffer, 0, pDataResponseBuffer, DataResponseBuffer.Length);
+            FastMemSet.MemSet(pDataResponseBuffer, 0, bufferSize);
+            Marshal.FreeHGlobal(pDataResponseBuffer);
 
             ThreadImageData = new Thread(WaitEvent);
             ThreadImageData.Priority = ThreadPriority.Highest;
@@ -683,26 +683,26 @@ namespace SMS_API_DemoApplication
         private void WaitEvent()
         {
             UInt32 success = 0;
-            UInt64 Anyptr = 0;
+            UInt64 EventNumber = 0;
             bool retry_end = false;
 
             while (retry_end == false)
             {
-                Anyptr = 0;
+                EventNumber = 0;
                 // This blocks until the driver signals or the abort event fires. Event 1 marks the
                 // start of image data transfer and event 2 marks its end; only event 2 ends the
                 // loop.
-                success = SMS_API.FENRAREL_WaitEvent(DeviceHandle, ref Anyptr, UInt32.MaxValue, AbortEvent_List[0]);
+                success = SMS_API.FENRAREL_WaitEvent(DeviceHandle, ref EventNumber, UInt32.MaxValue, AbortEvent_List[0]);
                 if (success == 0)
                 {
-                    if(Anyptr == 1)
+                    if(EventNumber == 1)
                     {
                         this.Dispatcher.Invoke(
                             new Action(() => {
                                 rbtnImageDataReceiving.IsChecked = true;
                             }));
                     }
-                    else if (Anyptr == 2)
+                    else if (EventNumber == 2)
                     {
                         this.Dispatcher.Invoke(
                             new Action(() => {
@@ -1344,8 +1344,8 @@ namespace SMS_API_DemoApplication
                                                 // 30000000 and shown with three decimals. For
                                                 // example, 60000000 becomes "2.000sec", which
                                                 // becomes part of the file name.
-                                                double milisec = (double)(System.BitConverter.ToUInt32(DataResponseBuffer, 6)) / 30000000;
-                                                string sec = milisec.ToString("F3") + "sec";
+                                                double seconds = (double)(System.BitConverter.ToUInt32(DataResponseBuffer, 6)) / 30000000;
+                                                string sec = seconds.ToString("F3") + "sec";
 
                                                 // The file name has no extension at this point.
                                                 // CreateTif and CreateBitmap append ".tif" or
@@ -1833,47 +1833,47 @@ namespace SMS_API_DemoApplication
             try
             {
                 byte[] bytAll;
-                byte[] strFileHeader;
-                byte[] strTemp = new byte[2];
-                int lngTrg = 0;
+                byte[] bytFileHeader;
+                byte[] bytTemp = new byte[2];
+                int intPixelNum = 0;
                 if (FLG_Size1)
                 {
                     bytAll = new byte[Buffer_Size];
                     // The file is a 12-byte header followed by the gain frame as little-endian
                     // 16-bit words. The pixel count follows the header's sensor size.
-                    strFileHeader = new byte[] { 2, 0, 0, 0, 0xE8, 3, 0, 0, 0xE2, 5, 0, 0 };  //1000x1506
-                    lngTrg = SIZE_IMAGE;
+                    bytFileHeader = new byte[] { 2, 0, 0, 0, 0xE8, 3, 0, 0, 0xE2, 5, 0, 0 };  //1000x1506
+                    intPixelNum = SIZE_IMAGE;
                 }
                 else
                 {
                     bytAll = new byte[Buffer2_Size];
-                    strFileHeader = new byte[] { 2, 0, 0, 0, 20, 5, 0, 0, 170, 6, 0, 0 };  //1300x1706
-                    lngTrg = SIZE2_IMAGE;
+                    bytFileHeader = new byte[] { 2, 0, 0, 0, 20, 5, 0, 0, 170, 6, 0, 0 };  //1300x1706
+                    intPixelNum = SIZE2_IMAGE;
                 }
 
-                for (int i = 0; i < lngTrg; i++)
+                for (int i = 0; i < intPixelNum; i++)
                 {
-                    strTemp = BitConverter.GetBytes(Flat[i]);
-                    bytAll[i * 2] = strTemp[0];
-                    bytAll[i * 2 + 1] = strTemp[1];
+                    bytTemp = BitConverter.GetBytes(Flat[i]);
+                    bytAll[i * 2] = bytTemp[0];
+                    bytAll[i * 2 + 1] = bytTemp[1];
                 }
 
-                byte[] bytBufDraw = new byte[bytAll.Length];
+                byte[] bytCalFile = new byte[bytAll.Length];
                 for (int i = 0; i < 12; i++)
                 {
-                    bytBufDraw[i] = strFileHeader[i];
+                    bytCalFile[i] = bytFileHeader[i];
                 }
                 // Shifting by 12 drops the last 12 bytes of bytAll, so the file length equals the
                 // buffer size. Those 12 bytes lie past the last pixel word, since the buffer is 16
                 // bytes longer than the pixel data.
-                for (int i = 12; i < bytBufDraw.Length; i++)
+                for (int i = 12; i < bytCalFile.Length; i++)
                 {
-                    bytBufDraw[i] = bytAll[i - 12];
+                    bytCalFile[i] = bytAll[i - 12];
                 }
 
                 string strFile = FileName + ".CAL";
                 FileStream wfs = new FileStream(strFile, FileMode.Create, FileAccess.Write);
-                wfs.Write(bytBufDraw, 0, bytBufDraw.Length);
+                wfs.Write(bytCalFile, 0, bytCalFile.Length);
                 wfs.Close();
             }
             catch (Exception ex)
@@ -2650,16 +2650,16 @@ namespace SMS_API_DemoApplication
             FlatMean = SubTotal / 10000;
         }
 
-        private void GetSN(object IntNO)
+        private void GetSN(object DeviceIndex)
         {
-            int hand = (int)IntNO;
+            int index = (int)DeviceIndex;
 			this.SensorInformation.Lot_Serial_No = 0;
             this.SensorInformation.Sensor_Type = 0;
             this.SensorInformation.Firmware_Version = 0;
 
 			// Runs on a helper thread with a 5 s limit in SearchingSensors. GetSensorInfo and
 			// SensorInformation are read only after a successful Join.
-			if (SMS_API.FENRAREL_GetSensorInformation(DeviceHandle_List[hand], ref IntegParam, out SensorInformation) == 0){
+			if (SMS_API.FENRAREL_GetSensorInformation(DeviceHandle_List[index], ref IntegParam, out SensorInformation) == 0){
                 GetSensorInfo = true;
             }
             else{
@@ -2679,9 +2679,9 @@ namespace SMS_API_DemoApplication
             {
                 FlatFieldWriteLog("USB_SuspendDevice returned 0x" + success.ToString("X8"));
             }
-            UInt32 SetTime = SMS_API.USB_SetDefaultSystemSuspendTime(DeviceHandle, time);
-            WriteLog("USB_SetDefaultSystemSuspendTime returned 0x" + SetTime.ToString("X8"));
-            if (SetTime == 0)
+            UInt32 successSetTime = SMS_API.USB_SetDefaultSystemSuspendTime(DeviceHandle, time);
+            WriteLog("USB_SetDefaultSystemSuspendTime returned 0x" + successSetTime.ToString("X8"));
+            if (successSetTime == 0)
             {
                 tbox1.AppendText("Default Suspend Time Set to Registry." + Environment.NewLine);
             }
@@ -2798,11 +2798,11 @@ namespace SMS_API_DemoApplication
                 // No dose is printed for the HDR modes (indexes 2 and 7).
                 if (cboxMode.SelectedIndex != 2 && cboxMode.SelectedIndex != 7)
                 {
-                    Double Do;
+                    Double Dose;
 
                     if (cboxMode.SelectedIndex == 5 || cboxMode.SelectedIndex == 6)
                     {
-                        Do = FlatMean / (double)(dCoeff);
+                        Dose = FlatMean / (double)(dCoeff);
                     }
                     else
                     {
@@ -2815,14 +2815,14 @@ namespace SMS_API_DemoApplication
                         {
                             FlatMean = 0;
                         }
-                        Do = FlatMean / (double)(dCoeff);
+                        Dose = FlatMean / (double)(dCoeff);
                     }
 
-                    tbox1.Text = tbox1.Text + "Total X-ray dose : " + Do.ToString("0") + " [uGy]" + Environment.NewLine;
-			        WriteLog("Total X-ray dose : " + Do.ToString("0") + " [uGy]");
+                    tbox1.Text = tbox1.Text + "Total X-ray dose : " + Dose.ToString("0") + " [uGy]" + Environment.NewLine;
+			        WriteLog("Total X-ray dose : " + Dose.ToString("0") + " [uGy]");
                     if (mblnFlatFieldFrame == true)
                     {
-                        FlatFieldWriteLog("Total X-ray dose : " + Do.ToString("0") + " [uGy]");
+                        FlatFieldWriteLog("Total X-ray dose : " + Dose.ToString("0") + " [uGy]");
                     }
                 }
             }
@@ -3197,7 +3197,7 @@ namespace SMS_API_DemoApplication
         {
             uint PixelNum = SIZE_IMAGE;
             uint[] Counter = new uint[SENSOR_MAX];
-            int[] x_axix = new int[SENSOR_MAX];
+            int[] x_axis = new int[SENSOR_MAX];
             if (!FLG_Size1)
             {
                 PixelNum = SIZE2_IMAGE;
@@ -3209,7 +3209,7 @@ namespace SMS_API_DemoApplication
                 Counter[pixels14bit[i]]++;
                 if (i < SENSOR_MAX)
                 {
-                    x_axix[i] = i;
+                    x_axis[i] = i;
                 }
             }
 
@@ -3230,19 +3230,19 @@ namespace SMS_API_DemoApplication
                 }
             }
 
-            uint max_potint = 0;
+            uint max_count = 0;
             for (int i = 0; i < SENSOR_MAX; i++)
             {
-                if (Counter[i] > max_potint)
+                if (Counter[i] > max_count)
                 {
-                    max_potint = Counter[i];
+                    max_count = Counter[i];
                 }
             }
 
-            EnumerableDataSource<int> graphData_x = new EnumerableDataSource<int>(x_axix);
-            graphData_x.SetXMapping(xxx => xxx);
+            EnumerableDataSource<int> graphData_x = new EnumerableDataSource<int>(x_axis);
+            graphData_x.SetXMapping(x => x);
             EnumerableDataSource<uint> graphData_y = new EnumerableDataSource<uint>(Counter);
-            graphData_y.SetYMapping(yyy => yyy);
+            graphData_y.SetYMapping(y => y);
             CompositeDataSource graphData = new CompositeDataSource(graphData_x, graphData_y);
 
             //現在のグラフのクリア
@@ -3253,10 +3253,10 @@ namespace SMS_API_DemoApplication
             // The view extends 327.68 (2 % of 16384) left of zero and adds five times that to the
             // width. Below, it adds 10 % of the tallest bin under zero and 20 % above the peak.
             double Tail_X = -327.68;
-            double Tail_Y = max_potint * -0.1;
+            double Tail_Y = max_count * -0.1;
             double SENSOR_MAX_x = (SENSOR_MAX - Tail_X * 5);
-            double max_potint_y = max_potint - Tail_Y * 2;
-            window.plotter3.Visible = new Rect(0 + Tail_X, Tail_Y, SENSOR_MAX_x, max_potint_y);
+            double max_count_y = max_count - Tail_Y * 2;
+            window.plotter3.Visible = new Rect(0 + Tail_X, Tail_Y, SENSOR_MAX_x, max_count_y);
             window.plotter3.LegendVisible = false;
         }
     }
