@@ -1174,15 +1174,15 @@ namespace SMS_API_DemoApplication
                                     tbox1.AppendText("Reading Monitor photodiode Ended." + Environment.NewLine);
                                     tbox1.AppendText("Maximum value:" + max.ToString() + " Minimum value:" + min.ToString() + Environment.NewLine);
                                     tbox1.AppendText(Environment.NewLine);
-                                    int tbackets = 0;
+                                    int binsPrinted = 0;
                                     // Prints every bin from min to max, two per line separated by
                                     // a tab. When the last bin falls in the left column, a line
                                     // break is added.
                                     for (int i = (int)min; i < (int)max + 1; i++)
                                     {
-                                        tbackets++;
+                                        binsPrinted++;
                                         tbox1.AppendText(i.ToString("####") + ":" + Counter[i].ToString("####0").PadLeft(5));
-                                        if (tbackets % 2 == 0)
+                                        if (binsPrinted % 2 == 0)
                                         {
                                             tbox1.AppendText(Environment.NewLine);
                                         }
@@ -1483,9 +1483,9 @@ namespace SMS_API_DemoApplication
                                                             {
                                                                 int oldIndex1 = 3000 + loop * SIZE_HORIZONTAL;
                                                                 int oldIndex2 = 3885 + loop * 1001;
-                                                                int CNV = 115 - loop;
-                                                                Array.Clear(Flat, oldIndex1, CNV);
-                                                                Array.Clear(Flat, oldIndex2, CNV);
+                                                                int clearLength = 115 - loop;
+                                                                Array.Clear(Flat, oldIndex1, clearLength);
+                                                                Array.Clear(Flat, oldIndex2, clearLength);
                                                             }
                                                         }
                                                         else
@@ -1500,9 +1500,9 @@ namespace SMS_API_DemoApplication
                                                             {
                                                                 int oldIndex1 = 3900 + loop * SIZE2_HORIZONTAL;
                                                                 int oldIndex2 = 4930 + loop * 1301;
-                                                                int CNV = 270 - loop;
-                                                                Array.Clear(Flat, oldIndex1, CNV);
-                                                                Array.Clear(Flat, oldIndex2, CNV);
+                                                                int clearLength = 270 - loop;
+                                                                Array.Clear(Flat, oldIndex1, clearLength);
+                                                                Array.Clear(Flat, oldIndex2, clearLength);
                                                             }
                                                         }
 
